@@ -101,7 +101,8 @@ namespace UniversalUnitDriver.Host
 
         private static Guid Entity(string number)
         {
-            return Entities[int.Parse(number)].Guid;
+            int index = int.Parse(number);
+            return index < Entities.Count ? Entities[index].Guid : Guid.Empty;
         }
 
         private static ParamValuePairContainer Params(IEnumerable<string> settings)

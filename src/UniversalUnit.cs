@@ -3,6 +3,7 @@ using Cameras.Common.Parameters;
 using Genetec.Extensions;
 using GenetecUdpListener = UnitDriverCommon.GenericUdpListener<UnitDriverCommon.ParamValuePairContainer, UnitDriverCommon.ParamValuePair, UnitDriverCommon.ParameterType>;
 using Genetec.Net.Streaming.Rtp;
+using Genetec.Net.Streaming.Rtsp;
 using Genetec.Net.Streaming.Sdp;
 using Genetec.Net.Streaming.Sdp.Media;
 using Microsoft.Ccr.Core;
@@ -207,7 +208,7 @@ namespace UniversalUnitDriver
                                 string internalUri = m_connectParams.StreamUris[0];
                                 if (uri.Scheme.EqualsIgnoreCase("rtsp"))
                                 {
-                                    internalUri = ($"rtsp://{STR_DYNAMIC_IP_TAG}:{uri.Port}{uri.PathAndQuery}");
+                                    internalUri = ($"rtsp://{STR_DYNAMIC_IP_TAG}:{RtspUrl.Parse(internalUri).Port}{uri.PathAndQuery}");
                                 }
 
                                 videoEncoderConfiguredCaps.InternalCapabilities.Add(new ParamValuePair(ParameterType.RTSP_URI, internalUri));
