@@ -67,6 +67,7 @@ namespace UniversalUnitDriver.Tests
                 Assert.True(host.Send(CommandType.StartStream, serial).IsOk());
                 using (var link = serialPort.AcceptTcpClient())
                 {
+                    link.ReceiveTimeout = 5000;
                     var stream = link.GetStream();
                     var encoder = caps.GetSubEntityCapsList(EntityType.VideoEncoder).Single().Guid;
                     foreach (var entity in new[] { serial, encoder, serial })
