@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -366,7 +365,7 @@ namespace UnitDriverBase
             var unit = Find(unitGuid, responseMsg);
             if (unit == null)
                 return null;
-            m_units.TryRemove(unitGuid, out unit);
+            m_units.TryRemove(unitGuid, out _);
             return Then(unit.Stop(), () => { unit.Dispose(); return null; });
         }
 
