@@ -137,9 +137,7 @@ namespace UniversalUnitDriver
 
             if (isValidUnit)
             {
-                // CodecType.NA is not tested here. It only reaches the encoder step and fails to
-                // match any entry, so no encoder is enabled and no error is reported.
-                if (codec != 0) // invalid codec type
+                if (codec != 0 && codec != CodecType.NA) // invalid codec type
                 {
                     EnableVideoEncoder(codec);
                 }
@@ -299,9 +297,9 @@ namespace UniversalUnitDriver
                     ParamEnum = ParameterType.STREAM_URI
                 };
 
-                // Only the PROTOCOL values listed below set a value. Any other protocol, or a
-                // missing PROTOCOL, adds the pair with no value, and the response is still
-                // reported as OK.
+                // Only the PROTOCOL values listed below set a value, and only when the entity has
+                // that URI. Any other protocol, or a missing PROTOCOL or URI, adds the pair with no
+                // value, and the response is still reported as OK.
                 if (caps.InternalParams.Contains(ParameterType.RTSP_URI) || caps.InternalParams.Contains(ParameterType.HTTP_URI))
                 {
                     if (sendCommandParams.Params.Contains(ParameterType.PROTOCOL))
@@ -311,14 +309,13 @@ namespace UniversalUnitDriver
                             case "multicast_udp":
                             case "unicast_udp":
                             case "rtsp_tcp":
-                                // Indexing RTSP_URI directly assumes it exists whenever this
-                                // branch was entered through HTTP_URI alone. Every URI has the
-                                // "{IP}" tag replaced with the unit's current IPv4 address.
-                                paramPair.Value = caps.InternalParams[ParameterType.RTSP_URI].Value.Replace(STR_DYNAMIC_IP_TAG, m_connectParams.IPv4);
+                                // Every URI has the "{IP}" tag replaced with the unit's current
+                                // IPv4 address.
+                                paramPair.Value = caps.InternalParams.TryGetValue(ParameterType.RTSP_URI, out var rtspUri) ? rtspUri.Value.Replace(STR_DYNAMIC_IP_TAG, m_connectParams.IPv4) : null;
                                 break;
                             case "rtsp_http":
                             case "http":
-                                paramPair.Value = caps.InternalParams[ParameterType.HTTP_URI].Value.Replace(STR_DYNAMIC_IP_TAG, m_connectParams.IPv4);
+                                paramPair.Value = caps.InternalParams.TryGetValue(ParameterType.HTTP_URI, out var httpUri) ? httpUri.Value.Replace(STR_DYNAMIC_IP_TAG, m_connectParams.IPv4) : null;
                                 break;
                         }
                     }
@@ -432,10 +429,11 @@ namespace UniversalUnitDriver
                                 if (newStreamBeingCreated != null && newConfigToUse != null)
                                 {
                                     var receiverConfigured = newStreamBeingCreated.SetConfig(newConfigToUse);
-                                    // StartStreaming is skipped when configuration fails.
-                                    // StopStreaming is only called when configuration succeeded,
-                                    // then the streamer is always disposed.
-                                    if (!receiverConfigured || !newStreamBeingCreated.StartStreaming())
+                                    // StartStreaming is skipped when configuration fails, and a
+                                    // started streamer is refused when a stream is already
+                                    // registered for this GUID. StopStreaming is only called when
+                                    // configuration succeeded, then the streamer is always disposed.
+                                    if (!receiverConfigured || !newStreamBeingCreated.StartStreaming() || !m_currentStreams.TryAdd(sendCommandParams.EntityGuid, newStreamBeingCreated))
                                     {
                                         if (receiverConfigured)
                                         {
@@ -444,13 +442,6 @@ namespace UniversalUnitDriver
 
                                         newStreamBeingCreated.Dispose();
                                         responseMsg.SetErrorInfo(StatusCode.GENERIC_ERROR, "An error occured while starting the stream.");
-                                    }
-                                    else
-                                    {
-                                        // If a stream is already registered for this GUID, TryAdd
-                                        // fails and the new running streamer is not tracked, so
-                                        // StopStream and ReleaseStreams cannot reach it.
-                                        m_currentStreams.TryAdd(sendCommandParams.EntityGuid, newStreamBeingCreated);
                                     }
                                 }
                             } 
@@ -549,15 +540,16 @@ namespace UniversalUnitDriver
 
         private void ReleaseStreams()
         {
-            // Iterating Values takes a snapshot of the dictionary. Streams added during the loop
-            // can be dropped by Clear without being stopped.
-            foreach (var streamer in m_currentStreams.Values)
+            // Each stream is removed before it is stopped, so a stream added during the loop stays
+            // registered instead of being dropped without being stopped.
+            foreach (var streamGuid in m_currentStreams.Keys)
             {
-                streamer.StopStreaming();
-                streamer.Dispose();
+                if (m_currentStreams.TryRemove(streamGuid, out var streamer))
+                {
+                    streamer.StopStreaming();
+                    streamer.Dispose();
+                }
             }
-
-            m_currentStreams.Clear();
         }
         #endregion
     }

@@ -42,6 +42,7 @@ namespace UniversalUnitDriver.Tests
             {
                 host.Connect("HttpJpeg", "127.0.0.1");
                 Assert.Equal("http://127.0.0.1:8080/snapshot.jpg", StreamUri(host, "http"));
+                Assert.Null(StreamUri(host, "unicast_udp"));
             }
         }
 

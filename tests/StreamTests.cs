@@ -28,6 +28,7 @@ namespace UniversalUnitDriver.Tests
                 Assert.All(frame, packet => Assert.Equal(26, packet[1] & 0x7F));
                 Assert.Equal(new[] { 0, 0, 0x80 }, frame.Select(packet => packet[1] & 0x80));
                 Assert.Equal(unit.Body, frame.SelectMany(packet => packet.Skip(12)));
+                Assert.False(host.Send(CommandType.StartStream, encoder, "PROTOCOL=unicast_udp", "DATA_PORT=" + archiverPort).IsOk());
                 Assert.True(host.Driver.Disconnect(host.Unit).IsOk());
             }
         }
