@@ -34,7 +34,7 @@ namespace UnitDriverCommon
         OverridesGetStreamUri, OverridesGetListenerParams, SupportsUnitName
     }
 
-    /// <summary>Undefined (0) is the invalid codec; NA is a valid "not applicable".</summary>
+    /// <summary>Undefined (0): no codec name matched; NA: no codec could be read.</summary>
     public enum CodecType { Undefined = 0, NA, H264, H265, MP4V, Jpeg, MPEG_TS }
 
     public class ParamValuePair
