@@ -1,7 +1,6 @@
 using Cameras.Common;
 using Cameras.Common.Parameters;
 using Genetec.Extensions;
-using GenetecUdpListener = UnitDriverCommon.GenericUdpListener<UnitDriverCommon.ParamValuePairContainer, UnitDriverCommon.ParamValuePair, UnitDriverCommon.ParameterType>;
 using Genetec.Net.Streaming.Rtp;
 using Genetec.Net.Streaming.Rtsp;
 using Genetec.Net.Streaming.Sdp;
@@ -86,7 +85,7 @@ namespace UniversalUnitDriver
         public override IEnumerator<ITask> GetCapabilities(ResponseMsg responseMsg)
         {
             bool isValidUnit = false;
-            CodecType codec = 0;
+            CodecType codec = CodecType.Undefined;
 
             if (UniversalHelpers.IsStreamUriSupported(CapsBuilder.Configuration))
             {
@@ -137,7 +136,7 @@ namespace UniversalUnitDriver
 
             if (isValidUnit)
             {
-                if (codec != 0 && codec != CodecType.NA) // invalid codec type
+                if (codec != CodecType.Undefined && codec != CodecType.NA) // invalid codec type
                 {
                     EnableVideoEncoder(codec);
                 }
@@ -400,7 +399,7 @@ namespace UniversalUnitDriver
                                 else if (entityGuidModified.InternalParams.TryGetValue(ParameterType.RTSP_USE_UDP, out useTcp) && bool.Parse(useTcp.Value))
                                 {
                                     var listener = new UdpListener();
-                                    ((GenetecUdpListener)listener).MulticastGroup = IPAddress.Parse(m_connectParams.IPv4);
+                                    listener.MulticastGroup = IPAddress.Parse(m_connectParams.IPv4);
 
                                     var reorganizer = new MpegEsReorganizer();
 

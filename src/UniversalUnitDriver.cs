@@ -463,7 +463,7 @@ namespace UniversalUnitDriver
             }
 
             return UnitDriverBase.CommonGuidHelpers.GenerateGuidFromIpAddrAndPort(
-                (uint)GetDriverGuidDisambiguator(),
+                GetDriverGuidDisambiguator(),
                 connectParams.IPv4Obj,
                 connectParams.ControlPort);
         }
