@@ -390,11 +390,10 @@ namespace UniversalUnitDriver
 
                                     newStreamBeingCreated = new Streamer(udpDestination, mpegTsListener, tsPacketizer);
 
-                                    var config = new ParamValuePairContainer
+                                    newConfigToUse = new ParamValuePairContainer
                                     {
                                         new ParamValuePair(ParameterType.DATA_PORT, m_connectParams.ControlPort)
                                     };
-                                    newConfigToUse = config;
                                 }
                                 else if (entityGuidModified.InternalParams.TryGetValue(ParameterType.RTSP_USE_UDP, out useTcp) && bool.Parse(useTcp.Value))
                                 {
@@ -405,11 +404,10 @@ namespace UniversalUnitDriver
 
                                     newStreamBeingCreated = new Streamer(udpDestination, listener, reorganizer);
 
-                                    var config = new ParamValuePairContainer
+                                    newConfigToUse = new ParamValuePairContainer
                                     {
                                         new ParamValuePair(ParameterType.DATA_PORT, m_connectParams.ControlPort)
                                     };
-                                    newConfigToUse = config;
                                 }
                                 else if (Caps.InternalParams.TryGetValue(ParameterType.MULTICAST_ENABLED, out useTcp) && bool.Parse(useTcp.Value))
                                 {
@@ -418,11 +416,10 @@ namespace UniversalUnitDriver
                                     // The received packets are forwarded as they are
                                     newStreamBeingCreated = new Streamer(udpDestination, listener, new PassthroughPacketizer());
 
-                                    var config = new ParamValuePairContainer
+                                    newConfigToUse = new ParamValuePairContainer
                                     {
                                         new ParamValuePair(ParameterType.DATA_PORT, m_connectParams.ControlPort)
                                     };
-                                    newConfigToUse = config;
                                 }
 
                                 if (newStreamBeingCreated != null && newConfigToUse != null)
