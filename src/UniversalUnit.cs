@@ -343,14 +343,14 @@ namespace UniversalUnitDriver
 
         public override IEnumerator<ITask> DoSendCommand_StartStream(ResponseMsg responseMsg, Command sendCommandParams)
         {
-            var entityGuidModified = Caps.GetSubEntityCapsFromGuid(sendCommandParams.EntityGuid);
-            if (entityGuidModified == null)
+            var entityCaps = Caps.GetSubEntityCapsFromGuid(sendCommandParams.EntityGuid);
+            if (entityCaps == null)
             {
                 responseMsg.SetErrorInfo(StatusCode.E_NOT_FOUND, "The requested stream does not exist.");
                 yield break;
             }
 
-            var entityType = entityGuidModified.Type;
+            var entityType = entityCaps.Type;
 
             switch (entityType)
             {
@@ -370,9 +370,9 @@ namespace UniversalUnitDriver
                                 // then RTSP over UDP, then unit-level multicast. The first match
                                 // wins, and if none match no stream is created and the response
                                 // keeps its current status.
-                                if (entityGuidModified.InternalParams.Contains(ParameterType.HTTP_URI))
+                                if (entityCaps.InternalParams.Contains(ParameterType.HTTP_URI))
                                 {
-                                    var jpegPostUrl = entityGuidModified.InternalParams[ParameterType.HTTP_URI].Value;
+                                    var jpegPostUrl = entityCaps.InternalParams[ParameterType.HTTP_URI].Value;
                                     jpegPostUrl = jpegPostUrl.Substring(jpegPostUrl.IndexOf(STR_DYNAMIC_IP_TAG) + STR_DYNAMIC_IP_TAG.Length);
 
                                     var jpegPoller = new JPEGPoller(m_connectParams, jpegPostUrl, m_dispatcherQueue, null);
@@ -381,9 +381,9 @@ namespace UniversalUnitDriver
                                     newStreamBeingCreated = new Streamer(udpDestination, jpegPoller, packetizer);
                                     newConfigToUse = sendCommandParams.Params;
                                 }
-                                else if (entityGuidModified.InternalParams.TryGetValue(ParameterType.RTSP_USE_TCP, out var useTcp) && bool.Parse(useTcp.Value))
+                                else if (entityCaps.InternalParams.TryGetValue(ParameterType.RTSP_USE_TCP, out var useTcp) && bool.Parse(useTcp.Value))
                                 {
-                                    var haveInterlacedPairToUse = entityGuidModified.InternalParams.TryGetValue(ParameterType.RTSP_INTERLACED_PAIR, out var haveInterlacedPair)
+                                    var haveInterlacedPairToUse = entityCaps.InternalParams.TryGetValue(ParameterType.RTSP_INTERLACED_PAIR, out var haveInterlacedPair)
                                                     && bool.Parse(haveInterlacedPair.Value);
                                     var mpegTsListener = new UdpListener();
                                     var tsPacketizer = new MpegTsDepacketizer(1, haveInterlacedPairToUse);
@@ -395,7 +395,7 @@ namespace UniversalUnitDriver
                                         new ParamValuePair(ParameterType.DATA_PORT, m_connectParams.ControlPort)
                                     };
                                 }
-                                else if (entityGuidModified.InternalParams.TryGetValue(ParameterType.RTSP_USE_UDP, out useTcp) && bool.Parse(useTcp.Value))
+                                else if (entityCaps.InternalParams.TryGetValue(ParameterType.RTSP_USE_UDP, out var useUdp) && bool.Parse(useUdp.Value))
                                 {
                                     var listener = new UdpListener();
                                     listener.MulticastGroup = IPAddress.Parse(m_connectParams.IPv4);
@@ -409,7 +409,7 @@ namespace UniversalUnitDriver
                                         new ParamValuePair(ParameterType.DATA_PORT, m_connectParams.ControlPort)
                                     };
                                 }
-                                else if (Caps.InternalParams.TryGetValue(ParameterType.MULTICAST_ENABLED, out useTcp) && bool.Parse(useTcp.Value))
+                                else if (Caps.InternalParams.TryGetValue(ParameterType.MULTICAST_ENABLED, out var multicastEnabled) && bool.Parse(multicastEnabled.Value))
                                 {
                                     var listener = new UdpListener();
 

@@ -315,9 +315,9 @@ namespace UniversalUnitDriver
         /// <summary>
         /// Create an instance of a specialized unit object
         /// </summary>
-        protected override UnitDriverBase.AbstractUnit CreateUnit(UnitDriverCommon.ConnectParams connectParams, object optionnal)
+        protected override UnitDriverBase.AbstractUnit CreateUnit(UnitDriverCommon.ConnectParams connectParams, object optional)
         {
-            return new UniversalUnit(connectParams, m_comAdapter, m_dispatcherQueue, optionnal);
+            return new UniversalUnit(connectParams, m_comAdapter, m_dispatcherQueue, optional);
         }
 
         /// <summary>
